@@ -1,0 +1,82 @@
+/*
+ * Records a failed update as a small JSON note with a version, setup build, trimmed message and
+ * UTC time. The note is encrypted with the Windows data protection API, using the Purpose string
+ * as extra entropy. Write refuses paths that pass through links and replaces the file through a
+ * temporary copy. Read reverses the encryption with the same entropy, so both sides must keep
+ * Purpose unchanged.
+ */
+using System;
+using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace CelestialSetup;
+
+public static class UpdateFailureMarker
+{
+    public const string FileName = "update-failed.json";
+    public const string Purpose = "Celestial.Osmium.UpdateFailed.v1";
+    public const int MaximumMessage = 300;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct Blob { public int Size; public nint Data; }
+
+    [DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool CryptProtectData(ref Blob data, string description, ref Blob entropy, nint reserved, nint prompt, uint flags, out Blob output);
+    [DllImport("crypt32.dll", SetLastError = true)]
+    private static extern bool CryptUnprotectData(ref Blob data, nint description, ref Blob entropy, nint reserved, nint prompt, uint flags, out Blob output);
+    [DllImport("kernel32.dll")] private static extern nint LocalFree(nint memory);
+
+    public static string Write(string productionUi, Version fromVersion, string setupBuild, string message, DateTimeOffset utc)
+    {
+        // Checked before the folder is created and again for the file itself.
+        RejectLinks(productionUi);
+        Directory.CreateDirectory(productionUi);
+        string file = Path.Combine(productionUi, FileName);
+        RejectLinks(file);
+        var json = new JsonObject
+        {
+            ["schema"] = 1, ["fromVersion"] = fromVersion.ToString(4), ["setupBuild"] = setupBuild,
+            ["message"] = message.Length > MaximumMessage ? message[..MaximumMessage] : message,
+            ["utc"] = utc.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
+        };
+        var protectedFile = Protect(Encoding.UTF8.GetBytes(json.ToJsonString()), Purpose, false);
+        string temporary = file + "." + Guid.NewGuid().ToString("N") + ".new";
+        // The bytes are written to a uniquely named sibling and then moved over the target. If the
+        // move never happens, finally deletes the leftover temporary file.
+        try { File.WriteAllBytes(temporary, protectedFile); File.Move(temporary, file, true); }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        return file;
+    }
+
+    private static void RejectLinks(string path)
+    {
+        // Walks from the full path up to the root. For C:\A\B\f it checks f, B, A and C:\.
+        // Components that do not exist yet are skipped.
+        for (string? part = Path.GetFullPath(path); part != null; part = Path.GetDirectoryName(part))
+            if ((Directory.Exists(part) || File.Exists(part)) && (File.GetAttributes(part) & FileAttributes.ReparsePoint) != 0)
+                throw new InvalidDataException("A folder or file in this path is a link. Choose a regular folder.");
+    }
+
+    public static JsonObject Read(string file) => JsonNode.Parse(Protect(File.ReadAllBytes(file), Purpose, true))!.AsObject();
+
+    private static byte[] Protect(byte[] data, string purpose, bool decrypt)
+    {
+        var entropy = Encoding.UTF8.GetBytes(purpose);
+        // At least one byte is allocated, so empty data still gets a valid buffer.
+        var input = new Blob { Size = data.Length, Data = Marshal.AllocHGlobal(Math.Max(1, data.Length)) };
+        var extra = new Blob { Size = entropy.Length, Data = Marshal.AllocHGlobal(entropy.Length) };
+        var output = default(Blob);
+        try
+        {
+            Marshal.Copy(data, 0, input.Data, data.Length); Marshal.Copy(entropy, 0, extra.Data, entropy.Length);
+            bool ok = decrypt ? CryptUnprotectData(ref input, nint.Zero, ref extra, nint.Zero, nint.Zero, 1, out output)
+                              : CryptProtectData(ref input, null!, ref extra, nint.Zero, nint.Zero, 1, out output);
+            if (!ok) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "The update result could not be recorded.");
+            var result = new byte[output.Size]; Marshal.Copy(output.Data, result, 0, result.Length);
+            return result;
+        }
+        finally { Marshal.FreeHGlobal(input.Data); Marshal.FreeHGlobal(extra.Data); if (output.Data != nint.Zero) LocalFree(output.Data); }
+    }
+}
