@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Diagnostics;
 
 namespace CelestialSetup;
 
@@ -78,5 +79,63 @@ public static class UpdateFailureMarker
             return result;
         }
         finally { Marshal.FreeHGlobal(input.Data); Marshal.FreeHGlobal(extra.Data); if (output.Data != nint.Zero) LocalFree(output.Data); }
+    }
+}
+
+/*
+ * Starts Setup in one of its three modes: the install window (no arguments), the uninstall window
+ * (--uninstall [folder], run from a copy in the temp folder so the uninstaller can be removed),
+ * or the windowless automatic update the launcher starts (--update <install folder> <marker
+ * folder>), which leaves an UpdateFailureMarker when it fails. A second Setup exits quietly.
+ */
+internal static class Program
+{
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        string exe = SetupCore.Full(typeof(Program).Assembly.Location), build = typeof(Program).Assembly.GetName().Version!.ToString();
+        bool uninstall = args.Length > 0 && args[0] == "--uninstall";
+        string folder = uninstall && args.Length > 1 ? args[1] : Path.GetDirectoryName(exe)!;
+        string work = Path.GetDirectoryName(exe)!;
+        if (uninstall && !Path.GetFileName(work).StartsWith(SetupCore.UninstallWorkPrefix, StringComparison.Ordinal))
+        {
+            string copy = Path.Combine(Path.GetTempPath(), SetupCore.UninstallWorkPrefix + Guid.NewGuid().ToString("N"), SetupCore.UninstallName);
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(exe, copy);
+            Process.Start(new ProcessStartInfo(copy, "--uninstall \"" + folder + "\"") { UseShellExecute = false });
+            return 0;
+        }
+        using var mutex = new Mutex(true, SetupCore.SetupMutexName, out bool first);
+        if (!first) return 0;
+        var shell = new WindowsShell();
+        if (args.Length == 3 && args[0] == "--update") return Update(exe, args[1], args[2], build, shell);
+        Application.EnableVisualStyles();
+        if (uninstall)
+        {
+            Application.Run(new SetupForm(true, null, null, build, shell, folder, exe));
+            SetupCore.CleanTemporaryDirectory(work, SetupCore.UninstallWorkPrefix);
+            return 0;
+        }
+        IPayload? payload = null; string? problem = null;
+        try { payload = new DownloadPayload(exe); } catch (Exception error) { problem = error.Message; }
+        Application.Run(new SetupForm(false, payload, problem, build, shell));
+        return 0;
+    }
+
+    private static int Update(string exe, string installDir, string markerFolder, string build, IShell shell)
+    {
+        try
+        {
+            using var payload = new DownloadPayload(exe);
+            SetupCore.Install(new InstallRequest { Payload = payload, Target = installDir, Build = build, AutomaticUpdate = true }, shell, null, CancellationToken.None);
+            return 0;
+        }
+        catch (Exception error)
+        {
+            Version from;
+            try { from = Version.Parse(SetupCore.ReadReceipt(installDir).Build); } catch { from = new Version(0, 0, 0, 0); }
+            UpdateFailureMarker.Write(markerFolder, from, build, error.Message, DateTimeOffset.UtcNow);
+            return 1;
+        }
     }
 }
