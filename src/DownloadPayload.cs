@@ -25,10 +25,10 @@ public sealed class DownloadPayload : IPayload
             if (!match.Success) throw new InvalidDataException(SetupCore.SumsName + " is damaged. Download Setup again.");
             string name = match.Groups[2].Value, path = SetupCore.Child(Location, name);
             if (!File.Exists(path)) throw new InvalidDataException("Setup is missing " + name + ". Download Setup again.");
-            listed.Add(new ManifestEntry(name, match.Groups[1].Value.ToLowerInvariant(), new FileInfo(path).Length));
+            if (!SetupCore.Same(path, this.setupExe)) listed.Add(new ManifestEntry(name, match.Groups[1].Value.ToLowerInvariant(), new FileInfo(path).Length));
         }
-        Entries = listed.Where(e => !SetupCore.Child(Location, e.Name).Equals(this.setupExe, StringComparison.OrdinalIgnoreCase)).ToList();
-        DownloadFiles = [.. Entries, SetupCore.DescribeFile(SetupCore.SumsName, sums), SetupCore.DescribeFile(Path.GetFileName(this.setupExe), this.setupExe)];
+        Entries = listed;
+        DownloadFiles = [.. listed, SetupCore.DescribeFile(SetupCore.SumsName, sums), SetupCore.DescribeFile(Path.GetFileName(this.setupExe), this.setupExe)];
     }
 
     public IReadOnlyList<ManifestEntry> Entries { get; }
@@ -38,11 +38,7 @@ public sealed class DownloadPayload : IPayload
     public Stream Open(ManifestEntry entry) => File.OpenRead(SetupCore.Child(Location, entry.Name));
     public void WriteUninstaller(string path) => File.Copy(setupExe, path, true);
 
-    public bool Conflicts(string candidate)
-    {
-        string full = SetupCore.Full(candidate), sep = Path.DirectorySeparatorChar.ToString();
-        return full.Equals(Location, StringComparison.OrdinalIgnoreCase) || full.StartsWith(Location + sep, StringComparison.OrdinalIgnoreCase) || Location.StartsWith(full + sep, StringComparison.OrdinalIgnoreCase);
-    }
+    public bool Conflicts(string candidate) => SetupCore.Same(candidate, Location) || SetupCore.Inside(Location, candidate) || SetupCore.Inside(candidate, Location);
 
     public void Dispose() { }
 }

@@ -95,8 +95,7 @@ internal static class Program
     {
         string exe = SetupCore.Full(typeof(Program).Assembly.Location), build = typeof(Program).Assembly.GetName().Version!.ToString();
         bool uninstall = args.Length > 0 && args[0] == "--uninstall";
-        string folder = uninstall && args.Length > 1 ? args[1] : Path.GetDirectoryName(exe)!;
-        string work = Path.GetDirectoryName(exe)!;
+        string work = Path.GetDirectoryName(exe)!, folder = uninstall && args.Length > 1 ? args[1] : work;
         if (uninstall && !Path.GetFileName(work).StartsWith(SetupCore.UninstallWorkPrefix, StringComparison.Ordinal))
         {
             string copy = Path.Combine(Path.GetTempPath(), SetupCore.UninstallWorkPrefix + Guid.NewGuid().ToString("N"), SetupCore.UninstallName);

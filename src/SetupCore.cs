@@ -14,12 +14,12 @@ namespace CelestialSetup{public static class SetupCore{public const string Produ
 /// Full makes a path absolute and drops any trailing separator, so "C:\Games\" and "C:\Games"
 /// compare equal in Same, which ignores case as Windows paths do.
 /// </summary>
-public static string Full(string path)=>Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));static bool Same(string a,string b)=>string.Equals(Full(a),Full(b),StringComparison.OrdinalIgnoreCase);
+public static string Full(string path)=>Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));internal static bool Same(string a,string b)=>string.Equals(Full(a),Full(b),StringComparison.OrdinalIgnoreCase);
 /// <summary>
 /// Appending the separator stops a sibling such as C:\Games2 from counting as inside C:\Games. A
 /// path equal to the parent is not inside it.
 /// </summary>
-static bool Inside(string parent,string child)=>Full(child).StartsWith(Full(parent)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);
+internal static bool Inside(string parent,string child)=>Full(child).StartsWith(Full(parent)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);
 /// <summary>
 /// Manifest names use forward slashes only. Backslashes, a leading slash, colons, wildcard and pipe
 /// characters, control characters, empty names and names over 200 characters all fail with the same

@@ -43,7 +43,8 @@ public sealed class WindowsShell : IShell
         return Same((string)link.TargetPath, executable) && (string)link.Arguments == arguments && Same((string)link.WorkingDirectory, workingDirectory);
     }
 
-    private static bool Same(string a, string b) => a.Length > 0 && b.Length > 0 && SetupCore.Full(a).Equals(SetupCore.Full(b), StringComparison.OrdinalIgnoreCase);
+    // A shortcut may carry an empty path, which Full refuses.
+    private static bool Same(string a, string b) => a.Length > 0 && SetupCore.Same(a, b);
 
     public void CreateShortcut(string path, string executable, string arguments, string workingDirectory, string description, string icon)
     {
