@@ -38,7 +38,7 @@ public static class UpdateFailureMarker
         RejectLinks(file);
         var json = new JsonObject
         {
-            ["schema"] = 1, ["fromVersion"] = fromVersion.ToString(4), ["setupBuild"] = setupBuild,
+            ["schema"] = 1, ["fromVersion"] = new Version(fromVersion.Major, fromVersion.Minor, Math.Max(0, fromVersion.Build), Math.Max(0, fromVersion.Revision)).ToString(), ["setupBuild"] = setupBuild,
             ["message"] = message.Length > MaximumMessage ? message[..MaximumMessage] : message,
             ["utc"] = utc.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
         };

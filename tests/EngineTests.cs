@@ -69,6 +69,7 @@ public class EngineTests
     {
         using var box = new Sandbox();
         box.Install();
+        box.UppercaseReceiptHashes();
         File.WriteAllText(Path.Combine(box.Target, "data", "readme.txt"), "my notes");
         var receipt = SetupCore.ReadReceipt(box.Target);
         Assert.Equal(box.Download, SetupCore.DownloadTarget(receipt));
@@ -85,10 +86,12 @@ public class EngineTests
     {
         using var box = new Sandbox();
         box.Install("0.9.0.0");
-        box.MakeDownload("launcher v2");
+        box.UppercaseReceiptHashes();
+        box.MakeDownload("launcher v2", "{\"channel\":\"next\"}");
         Assert.Equal(0, box.RunSetup("--update", box.Target, Path.Combine(box.Root, "marker")));
         Assert.Equal(typeof(SetupCore).Assembly.GetName().Version!.ToString(), SetupCore.ReadReceipt(box.Target).Build);
         Assert.Equal("launcher v2", File.ReadAllText(Path.Combine(box.Target, SetupCore.LauncherName)));
+        Assert.Equal("{\"channel\":\"next\"}", File.ReadAllText(Path.Combine(box.Target, "config.json")));
         Assert.Equal(3, SetupCore.ReadReceipt(box.Target).Shortcuts.Count);
     }
 

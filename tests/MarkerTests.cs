@@ -1,5 +1,5 @@
 // A failed automatic update leaves an encrypted marker the launcher can read, and the marker's
-// own rules: long messages cut, links refused, damage detected.
+// own rules: short versions padded, long messages cut, links refused, damage detected.
 using System.Diagnostics;
 using CelestialSetup;
 
@@ -31,7 +31,8 @@ public class MarkerTests
     public void MarkerCutsLongMessagesRefusesLinksAndDetectsDamage()
     {
         using var box = new Sandbox();
-        string file = UpdateFailureMarker.Write(Path.Combine(box.Root, "ui"), new Version(1, 2, 3, 4), "1.3.0.0", new string('x', 500), DateTimeOffset.UtcNow);
+        string file = UpdateFailureMarker.Write(Path.Combine(box.Root, "ui"), new Version(1, 2, 3), "1.3.0.0", new string('x', 500), DateTimeOffset.UtcNow);
+        Assert.Equal("1.2.3.0", (string?)UpdateFailureMarker.Read(file)["fromVersion"]);
         Assert.Equal(UpdateFailureMarker.MaximumMessage, ((string)UpdateFailureMarker.Read(file)["message"]!).Length);
         string link = Path.Combine(box.Root, "link");
         Process.Start("ln", $"-s \"{Path.Combine(box.Root, "ui")}\" \"{link}\"")!.WaitForExit();

@@ -2,6 +2,7 @@
 // own payload and shell; the uninstall registration is cleared before and after.
 using System.Diagnostics;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using CelestialSetup;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -25,12 +26,19 @@ public sealed class Sandbox : IDisposable
     }
 
     // Launcher files, their SHA256SUMS.txt and the built Setup exe, as a release ships them.
-    public void MakeDownload(string launcher)
+    public void MakeDownload(string launcher, string config = "{\"channel\":\"live\"}")
     {
-        var files = new Dictionary<string, string> { [SetupCore.LauncherName] = launcher, ["config.json"] = "{\"channel\":\"live\"}", ["data/readme.txt"] = "hello" };
+        var files = new Dictionary<string, string> { [SetupCore.LauncherName] = launcher, ["config.json"] = config, ["data/readme.txt"] = "hello" };
         foreach (var file in files) { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Download, file.Key))!); File.WriteAllText(Path.Combine(Download, file.Key), file.Value); }
         File.WriteAllLines(Path.Combine(Download, SetupCore.SumsName), files.Select(f => Sha(f.Value) + "  " + f.Key));
         File.Copy(typeof(SetupCore).Assembly.Location, SetupExe, true);
+    }
+
+    // The receipt's recorded hashes in uppercase hex, as a manifest may list them.
+    public void UppercaseReceiptHashes()
+    {
+        string file = Path.Combine(Target, SetupCore.ReceiptName);
+        File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "(?<=\"Sha256\": \")[0-9a-f]{64}", m => m.Value.ToUpperInvariant()));
     }
 
     public static string Sha(string text) => BitConverter.ToString(SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
