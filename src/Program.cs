@@ -29,12 +29,12 @@ public static class UpdateFailureMarker
     private static extern bool CryptUnprotectData(ref Blob data, nint description, ref Blob entropy, nint reserved, nint prompt, uint flags, out Blob output);
     [DllImport("kernel32.dll")] private static extern nint LocalFree(nint memory);
 
-    public static string Write(string productionUi, Version fromVersion, string setupBuild, string message, DateTimeOffset utc)
+    public static string Write(string folder, Version fromVersion, string setupBuild, string message, DateTimeOffset utc)
     {
         // Checked before the folder is created and again for the file itself.
-        RejectLinks(productionUi);
-        Directory.CreateDirectory(productionUi);
-        string file = Path.Combine(productionUi, FileName);
+        RejectLinks(folder);
+        Directory.CreateDirectory(folder);
+        string file = Path.Combine(folder, FileName);
         RejectLinks(file);
         var json = new JsonObject
         {
