@@ -32,7 +32,7 @@ internal sealed class SetupForm : Form
     /// The GUID makes the folder unique per run. It holds both the extracted page files and the
     /// WebView2 user data, and Cleanup removes it.
     /// </summary>
-    private readonly string work = Path.Combine(Path.GetTempPath(), "Celestial-Setup-" + Guid.NewGuid().ToString("N"));
+    private readonly string work = Path.Combine(Path.GetTempPath(), SetupCore.SetupWorkPrefix + Guid.NewGuid().ToString("N"));
     private readonly TaskCompletionSource ready = new();
     internal Task Ready => ready.Task;
     /// <summary>
@@ -56,7 +56,7 @@ internal sealed class SetupForm : Form
         this.shell = shell;
         this.keepFile = keepFile!;
         this.installDir = installDir ?? "";
-        Text = uninstall ? "Uninstall Celestial" : "Celestial Setup";
+        Text = uninstall ? "Uninstall Celestial" : SetupCore.SetupTitle;
         AutoScaleMode = AutoScaleMode.None;
         Size = new Size(LauncherWidth, LauncherHeight);
         MinimumSize = new Size(1060, 720);
@@ -152,7 +152,7 @@ internal sealed class SetupForm : Form
                 // The app is launched only in install mode, after a successful install, when the
                 // page passes launch = true. Failure to start it is ignored.
                 if (!uninstallMode && installed && (bool?)m["launch"] == true)
-                    try { Process.Start(new ProcessStartInfo(Path.Combine(target, "Celestial Launcher.exe")) { UseShellExecute = true, WorkingDirectory = target }); } catch { }
+                    try { Process.Start(new ProcessStartInfo(Path.Combine(target, SetupCore.LauncherName)) { UseShellExecute = true, WorkingDirectory = target }); } catch { }
                 Close(); break;
         }
     }
@@ -257,7 +257,7 @@ internal sealed class SetupForm : Form
     {
         // The WebView is disposed before its user data folder inside work is deleted.
         try { web.Dispose(); } catch { }
-        try { if (Directory.Exists(work)) SetupCore.CleanTemporaryDirectory(work, "Celestial-Setup-"); } catch { }
+        try { if (Directory.Exists(work)) SetupCore.CleanTemporaryDirectory(work, SetupCore.SetupWorkPrefix); } catch { }
     }
 
     /// <summary>
