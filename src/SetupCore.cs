@@ -69,7 +69,7 @@ public static void RejectRetiredEntries(IEnumerable<ManifestEntry> entries){if(e
 /// built from the profile path. Candidate refuses all of these as install targets, and
 /// DeleteDownload will not remove them even when empty.
 /// </summary>
-static IEnumerable<string> Protected(){foreach(var f in new[]{Environment.SpecialFolder.Windows,Environment.SpecialFolder.System,Environment.SpecialFolder.ProgramFiles,Environment.SpecialFolder.ProgramFilesX86,Environment.SpecialFolder.UserProfile,Environment.SpecialFolder.DesktopDirectory,Environment.SpecialFolder.MyDocuments,Environment.SpecialFolder.MyPictures,Environment.SpecialFolder.MyMusic,Environment.SpecialFolder.MyVideos,Environment.SpecialFolder.ApplicationData,Environment.SpecialFolder.LocalApplicationData,Environment.SpecialFolder.CommonApplicationData,Environment.SpecialFolder.Programs}){string p=Environment.GetFolderPath(f);if(p.Length>0)yield return p;}var downloads=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads");yield return downloads;}
+static IEnumerable<string> Protected(){foreach(var f in new[]{Environment.SpecialFolder.Windows,Environment.SpecialFolder.System,Environment.SpecialFolder.ProgramFiles,Environment.SpecialFolder.ProgramFilesX86,Environment.SpecialFolder.UserProfile,Environment.SpecialFolder.DesktopDirectory,Environment.SpecialFolder.MyDocuments,Environment.SpecialFolder.MyPictures,Environment.SpecialFolder.MyMusic,Environment.SpecialFolder.MyVideos,Environment.SpecialFolder.ApplicationData,Environment.SpecialFolder.LocalApplicationData,Environment.SpecialFolder.CommonApplicationData,Environment.SpecialFolder.Programs}){string p=Environment.GetFolderPath(f);if(p.Length>0)yield return p;}yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads");}
 /// <summary>
 /// Returns false with a user-facing message in problem, or true with the final folder in target.
 /// Surrounding spaces and double quotes are stripped first.
@@ -138,7 +138,7 @@ string retired=Child(target,RetiredConnectionName);if(File.Exists(retired)){stri
 // An uninstaller on disk that the old receipt doesn't own stops the install before it is
 // overwritten. Shortcuts are made only after all files are in place, pointing at the final
 // launcher and uninstaller.
-string finalUninstaller=Path.Combine(target,UninstallName);if(File.Exists(finalUninstaller)&&existing?.Uninstaller==null)throw new IOException("An unrecognised uninstaller already exists in this folder.");Replace(uninstaller,finalUninstaller);string playerExe=Path.Combine(target,LauncherName);if(request.StartMenuShortcuts){string group=Path.Combine(shell.StartMenuProgramsDir,"Celestial");Shortcut(Path.Combine(group,LauncherShortcutName),playerExe,"","Celestial");Shortcut(Path.Combine(group,UninstallShortcutName),finalUninstaller,"--uninstall","Uninstall Celestial");}if(request.DesktopShortcut)Shortcut(Path.Combine(shell.DesktopDir,LauncherShortcutName),playerExe,"","Celestial");
+string finalUninstaller=Path.Combine(target,UninstallName);if(File.Exists(finalUninstaller)&&existing?.Uninstaller==null)throw new IOException("An unrecognised uninstaller already exists in this folder.");Replace(uninstaller,finalUninstaller);string launcherExe=Path.Combine(target,LauncherName);if(request.StartMenuShortcuts){string group=Path.Combine(shell.StartMenuProgramsDir,"Celestial");Shortcut(Path.Combine(group,LauncherShortcutName),launcherExe,"","Celestial");Shortcut(Path.Combine(group,UninstallShortcutName),finalUninstaller,"--uninstall","Uninstall Celestial");}if(request.DesktopShortcut)Shortcut(Path.Combine(shell.DesktopDir,LauncherShortcutName),launcherExe,"","Celestial");
 // Shortcuts from the old receipt stay listed unless preserved this time. Hashes are dropped for
 // preserved shortcuts and refreshed for those just written, so Uninstall deletes only shortcuts
 // that still match.
@@ -153,7 +153,7 @@ var receipt=new InstallReceipt{Product=Product,Build=request.Build,InstallDir=ta
 // is set before registration, so the catch restores or removes the uninstall entry even if
 // RegisterUninstall throws.
 string receiptStage=Path.Combine(transaction,ReceiptName);File.WriteAllText(receiptStage,JsonSerializer.Serialize(receipt,Json));Replace(receiptStage,Path.Combine(target,ReceiptName));registered=true;
-shell.RegisterUninstall(target,"\""+finalUninstaller+"\" --uninstall",playerExe,request.Build,total);
+shell.RegisterUninstall(target,"\""+finalUninstaller+"\" --uninstall",launcherExe,request.Build,total);
 // For automatic updates, the committed receipt is read back and every file in this manifest is
 // rehashed, kept configuration files included. Files listed only in the old receipt are left out.
 if(request.AutomaticUpdate)VerifyCommittedInstall(target,request.Build,approved.Where(e=>manifest.Any(m=>m.Name.Equals(e.Name,StringComparison.OrdinalIgnoreCase))));
